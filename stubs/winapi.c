@@ -2,7 +2,9 @@
  * and oleacc.dll (AccessibleObjectFromWindow) that the library calls, so that it runs under Mono
  * where Windows is missing. Unlike Windows, NotifyWinEvent calls each hook at once on the calling
  * thread instead of queueing the event to the hooking thread's message loop, and the accessible
- * object is a bare IUnknown that stands for the window. */
+ * object is a bare IUnknown that stands for the window. As on Windows, only the thread that set a
+ * hook can remove it. */
+#include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -11,7 +13,7 @@ typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 typedef void ( *WINEVENTPROC )( void *hook , uint32_t event , void *hwnd , int32_t idObject , int32_t idChild , uint32_t thread , uint32_t time );
 
 #define MAX_HOOKS 64
-static struct { void *handle; uint32_t min , max; WINEVENTPROC proc; } hooks[MAX_HOOKS];
+static struct { void *handle; uint32_t min , max; WINEVENTPROC proc; pthread_t thread; } hooks[MAX_HOOKS];
 // Handles count up and are never reused, so a stale handle cannot remove a later hook.
 static intptr_t lastHandle;
 
@@ -23,6 +25,7 @@ void *SetWinEventHook( uint32_t eventMin , uint32_t eventMax , void *hmod , WINE
             hooks[i].min=eventMin;
             hooks[i].max=eventMax;
             hooks[i].proc=proc;
+            hooks[i].thread=pthread_self();
             return hooks[i].handle=( void * ) ++lastHandle;
         }
     return NULL;
@@ -30,7 +33,7 @@ void *SetWinEventHook( uint32_t eventMin , uint32_t eventMax , void *hmod , WINE
 
 int UnhookWinEvent( void *hook ) {
     for ( int i = 0 ; i<MAX_HOOKS ; i++ )
-        if ( hook && hooks[i].handle==hook ) {
+        if ( hook && hooks[i].handle==hook && pthread_equal( hooks[i].thread , pthread_self() ) ) {
             hooks[i].handle=NULL;
             return 1;
         }
