@@ -1,8 +1,10 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace BradaTra.ManagedAccessibility {
     public class WindowsEventsListener : IDisposable {
+        private readonly SynchronizationContext _context;
         private readonly IntPtr _handle;
         private WindowsHookHandler _handler;
         private EventHandler<AccessibilityMessageEventArgs> _msgProc;
@@ -11,6 +13,7 @@ namespace BradaTra.ManagedAccessibility {
             // The delegate is kept in a field so the garbage collector cannot reclaim it while
             // native code still holds the callback pointer.
             _handler=WindowsHookProc;
+            _context=SynchronizationContext.Current;
             // Process and thread 0 hook every process and thread on the desktop. Flags 0 delivers
             // events out of context, so the calling thread needs a message loop for callbacks to
             // arrive.
@@ -18,7 +21,12 @@ namespace BradaTra.ManagedAccessibility {
         }
 
         ~WindowsEventsListener() {
-            this.Dispose( false );
+            // UnhookWinEvent fails on any thread but the one that set the hook, so the unhook is
+            // posted to that thread's context; the posted call keeps the callback alive until then.
+            if ( _context!=null )
+                _context.Post( state => this.Dispose( false ) , null );
+            else
+                this.Dispose( false );
         }
 
         public event EventHandler<AccessibilityMessageEventArgs> MsgProc {

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Xunit;
 
 namespace BradaTra.ManagedAccessibility.Tests {
@@ -63,6 +66,38 @@ namespace BradaTra.ManagedAccessibility.Tests {
             listener.Dispose();
             NotifyWinEvent( WindowsEvents.ObjectCreate , new IntPtr( 0x1A2B ) , 0 , 0 );
             Assert.Equal( 0 , calls );
+        }
+
+        [Fact]
+        public void ADroppedListenerIsUnhookedOnTheThreadThatHookedIt() {
+            int calls = 0;
+            QueueContext context = new QueueContext();
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext( context );
+            Drop( () => calls++ );
+            SynchronizationContext.SetSynchronizationContext( previous );
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            while ( context.Queue.TryTake( out Action posted ) )
+                posted();
+            NotifyWinEvent( WindowsEvents.ObjectCreate , new IntPtr( 0x1A2B ) , 0 , 0 );
+            Assert.Equal( 0 , calls );
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Drop( Action onEvent ) {
+            new WindowsEventsListener().MsgProc+=( sender , e ) => onEvent();
+        }
+
+        /// <summary>
+        /// This thread's message loop: what is posted waits for the test to run it.
+        /// </summary>
+        private class QueueContext : SynchronizationContext {
+            public readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
+
+            public override void Post( SendOrPostCallback d , object state ) {
+                Queue.Add( () => d( state ) );
+            }
         }
     }
 }
