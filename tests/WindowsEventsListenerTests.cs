@@ -78,7 +78,7 @@ namespace BradaTra.ManagedAccessibility.Tests {
             SynchronizationContext.SetSynchronizationContext( previous );
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            while ( context.Queue.TryTake( out Action posted ) )
+            while ( context.Queue.TryDequeue( out Action posted ) )
                 posted();
             NotifyWinEvent( WindowsEvents.ObjectCreate , new IntPtr( 0x1A2B ) , 0 , 0 );
             Assert.Equal( 0 , calls );
@@ -93,10 +93,10 @@ namespace BradaTra.ManagedAccessibility.Tests {
         /// This thread's message loop: what is posted waits for the test to run it.
         /// </summary>
         private class QueueContext : SynchronizationContext {
-            public readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
+            public readonly ConcurrentQueue<Action> Queue = new ConcurrentQueue<Action>();
 
             public override void Post( SendOrPostCallback d , object state ) {
-                Queue.Add( () => d( state ) );
+                Queue.Enqueue( () => d( state ) );
             }
         }
     }
