@@ -37,8 +37,8 @@ namespace BradaTra.ManagedAccessibility {
                 // CompareExchange, the loop retries with the newer list so no handler is lost.
                 do {
                     previousHandler=currentHandler;
-                    EventHandler<AccessibilityMessageEventArgs> newHandler = ( EventHandler<AccessibilityMessageEventArgs> ) System.Delegate.Combine( previousHandler , value );
-                    currentHandler=System.Threading.Interlocked.CompareExchange( ref _msgProc , newHandler , previousHandler );
+                    EventHandler<AccessibilityMessageEventArgs> newHandler = ( EventHandler<AccessibilityMessageEventArgs> ) Delegate.Combine( previousHandler , value );
+                    currentHandler=Interlocked.CompareExchange( ref _msgProc , newHandler , previousHandler );
                 } while ( currentHandler!=previousHandler );
             }
             remove {
@@ -48,8 +48,8 @@ namespace BradaTra.ManagedAccessibility {
                 // removal.
                 do {
                     previousHandler=currentHandler;
-                    EventHandler<AccessibilityMessageEventArgs> newHandler = ( EventHandler<AccessibilityMessageEventArgs> ) System.Delegate.Remove( previousHandler , value );
-                    currentHandler=System.Threading.Interlocked.CompareExchange( ref _msgProc , newHandler , previousHandler );
+                    EventHandler<AccessibilityMessageEventArgs> newHandler = ( EventHandler<AccessibilityMessageEventArgs> ) Delegate.Remove( previousHandler , value );
+                    currentHandler=Interlocked.CompareExchange( ref _msgProc , newHandler , previousHandler );
                 } while ( currentHandler!=previousHandler );
             }
         }
