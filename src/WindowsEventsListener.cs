@@ -77,12 +77,12 @@ namespace BradaTra.ManagedAccessibility {
             object obj = null;
             // The HRESULT is returned rather than thrown, so callers see failure only through
             // Win32Error.
-            args.Win32Error=NativeMethods.AccessibleObjectFromWindow( hwnd , args.ObjectIdentifier , ref _guid , ref obj );
+            args.Win32Error=NativeMethods.AccessibleObjectFromWindow( hwnd , args.ObjectIdentifier , ref _iidIAccessible , ref obj );
             args.Object=obj;
             OnMsgProc( args );
         }
 
-        private static Guid _guid = new Guid( "{618736E0-3C3D-11CF-810C-00AA00389B71}" );
+        private static Guid _iidIAccessible = new Guid( "{618736E0-3C3D-11CF-810C-00AA00389B71}" );
 
         private static class NativeMethods {
             [DllImport("User32.dll" , EntryPoint="SetWinEventHook" , SetLastError=true)]
