@@ -66,10 +66,9 @@ namespace BradaTra.ManagedAccessibility {
         }
 
         private void OnMsgProc( AccessibilityMessageEventArgs e ) {
-            // Copying to a local means a handler removed on another thread cannot turn the field
-            // null between the check and the call.
-            EventHandler<AccessibilityMessageEventArgs> handler = _msgProc;
-            handler?.Invoke( this , e );
+            // ?. reads the field once, so a handler removed on another thread cannot turn it null
+            // between the check and the call.
+            _msgProc?.Invoke( this , e );
         }
 
         private void WindowsHookProc( IntPtr hWinEventHook , WindowsEvents @event , IntPtr hwnd , int idObject , int idChild , uint dwEventThread , uint dwmsEventTime ) {
